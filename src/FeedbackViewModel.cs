@@ -21,6 +21,7 @@ using Google.Play.Games.Metrics;
 using Google.Play.Games.WpfUtils.ViewModels;
 using Google.Play.Games.WpfUtils.Views;
 using Google.Play.Gateway.Adapter.Battlestar.V1.Proto;
+using Nito.AsyncEx;
 
 namespace Google.Play.Games.Feedback
 {

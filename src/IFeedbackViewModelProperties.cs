@@ -1,6 +1,6 @@
 namespace Google.Play.Games.Feedback
 {
-    using Gateway.Adapter.Battlestar.V1.Proto;
+    using Google.Play.Gateway.Adapter.Battlestar.V1.Proto;
     using Metrics;
 
     /// <summary>

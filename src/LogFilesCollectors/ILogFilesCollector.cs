@@ -1,6 +1,6 @@
 namespace Google.Play.Games.Feedback.LogFilesCollectors
 {
-    using Gateway.Adapter.Battlestar.V1.Proto;
+    using Google.Play.Gateway.Adapter.Battlestar.V1.Proto;
     using System;
     using System.IO;
     using System.Threading;

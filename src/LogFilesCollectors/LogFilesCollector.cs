@@ -1,11 +1,11 @@
 namespace Google.Play.Games.Feedback.LogFilesCollectors
 {
-    using Gateway.Adapter.Battlestar.V1.Proto;
+    using Google.Play.Gateway.Adapter.Battlestar.V1.Proto;
     using Google.Hpe.Utils;
-    using Google.Hpe.Utils.Timing;
     using Logging;
     using Metrics;
     using Newtonsoft.Json;
+    using Nito.AsyncEx;
     using System;
     using System.Collections.Generic;
     using System.IO;
