@@ -27,6 +27,21 @@ namespace Google.Play.Games.Feedback
             // default.
             _viewModel.Header6Style = TryFindResource("Headline6TextStyle") as Style;
             _viewModel.Header3Style = TryFindResource("Headline3TextStyle") as Style;
+
+            // TextBlock.Inlines cannot be bound, so the view model's inlines are copied in here, and
+            // the label again whenever the view model rebuilds it.
+            LegalDisclaimerText.Inlines.AddRange(_viewModel.LegalDisclaimer);
+            IncludeSystemInfoLabelText.Inlines.AddRange(_viewModel.IncludeSystemInfoLabel);
+            _viewModel.PropertyChanged += ViewModel_PropertyChanged;
+        }
+
+        private void ViewModel_PropertyChanged(object sender, PropertyChangedEventArgs e)
+        {
+            if (e.PropertyName == nameof(FeedbackViewModel.IncludeSystemInfoLabel))
+            {
+                IncludeSystemInfoLabelText.Inlines.Clear();
+                IncludeSystemInfoLabelText.Inlines.AddRange(_viewModel.IncludeSystemInfoLabel);
+            }
         }
 
         private void FeedbackWindow_Activated(object sender, EventArgs e)
