@@ -427,11 +427,13 @@ namespace Google.Play.Games.Feedback
             _sessionDependentOutput = null;
             _request = null;
             _systemInfoCollectionStopwatch.Reset();
-            // Unregisters the timeout callback before the token source is swapped and disposed, so
-            // an old timeout cannot mark the new session.
+            // Unregisters the timeout callback before the token source is swapped, cancelled and
+            // disposed, so neither an old timeout nor the cancel can mark the new session.
             _cancellationTokenRegistration.Dispose();
             CleanAndReplaceTmpLogDir(null);
-            Interlocked.Exchange(ref _tokenSource, new CancellationTokenSource()).Dispose();
+            var oldTokenSource = Interlocked.Exchange(ref _tokenSource, new CancellationTokenSource());
+            oldTokenSource.Cancel();
+            oldTokenSource.Dispose();
             OnPropertyChanged(nameof(FeedbackWindowTitle));
             OnPropertyChanged(nameof(HeadlineStyle));
             OnPropertyChanged(nameof(IsSpinnerVisible));
@@ -544,16 +546,24 @@ namespace Google.Play.Games.Feedback
 
         private async Task CollectAllOutputAsync(IEnumerable<Task> collectionTasks)
         {
+            // A run that Clear has cancelled or outlived leaves the next session's state alone.
+            var tokenSource = _tokenSource;
             try
             {
                 // WaitAsync lets the timeout end the wait even if a collector ignores
                 // cancellation.
-                await Task.WhenAll(collectionTasks).WaitAsync(_tokenSource.Token);
-                IsLogCollectionComplete = true;
+                await Task.WhenAll(collectionTasks).WaitAsync(tokenSource.Token);
+                if (tokenSource == _tokenSource)
+                {
+                    IsLogCollectionComplete = true;
+                }
             }
             catch (OperationCanceledException)
             {
-                TimedOut = true;
+                if (tokenSource == _tokenSource)
+                {
+                    TimedOut = true;
+                }
             }
         }
 
@@ -563,7 +573,7 @@ namespace Google.Play.Games.Feedback
             {
                 // Opens the URL with the shell's default handler, which opens the browser for web
                 // links. A failure is only logged.
-                Process.Start(e.Uri.ToString());
+                Process.Start(new ProcessStartInfo(e.Uri.ToString()) { UseShellExecute = true });
             }
             catch (Exception ex)
             {

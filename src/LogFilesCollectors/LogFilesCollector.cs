@@ -447,7 +447,7 @@ namespace Google.Play.Games.Feedback.LogFilesCollectors
         /// </summary>
         private static IEnumerable<Software> GetThirdPartySoftware()
         {
-            var uninstallKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(
+            using var uninstallKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(
                 @"Software\Microsoft\Windows\CurrentVersion\Uninstall");
             if (uninstallKey == null)
             {
@@ -457,7 +457,7 @@ namespace Google.Play.Games.Feedback.LogFilesCollectors
 
             foreach (var subKeyName in uninstallKey.GetSubKeyNames())
             {
-                var key = uninstallKey.OpenSubKey(subKeyName);
+                using var key = uninstallKey.OpenSubKey(subKeyName);
                 if (key != null)
                 {
                     yield return new Software()
