@@ -174,17 +174,16 @@ namespace Google.Play.Games.Feedback.LogFilesCollectors
                 long bytesTruncated = fileInfoStream.Position - bytesRead;
 
                 // Assemble the redacted log results.
-                using StreamReader remainingSStreamReader = new StreamReader(fileInfoStream);
+                using StreamReader remainingStreamReader = new StreamReader(fileInfoStream);
                 // bytesTruncated counts the skipped middle, including the newline byte that ends
                 // the scan.
                 string newline = Environment.NewLine;
                 // The head ends on a '\n' byte, so UTF-8 decoding never splits a character. The
                 // reader continues from the current position.
-                string encodedBytes =
+                return
                     System.Text.Encoding.UTF8.GetString(bytesBuffer, 0, bytesRead) +
                     $"{newline}{newline}{newline}... TRUNCATED {bytesTruncated} BYTES ...{newline}{newline}{newline}" +
-                    remainingSStreamReader.ReadToEnd();
-                return encodedBytes;
+                    remainingStreamReader.ReadToEnd();
             }
 
             // Gather the logs. NOTE: These will OperationCanceledException if the token we're using expires.
