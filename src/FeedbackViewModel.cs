@@ -46,7 +46,7 @@ namespace Google.Play.Games.Feedback
         private readonly IFeedbackUploader _feedbackUploader;
         private readonly Dispatcher _dispatcher;
         private readonly IIoOperations _ioOperations;
-        private readonly List<Feedback.LogFilesCollectors.ILogFilesCollector> _logFilesCollectors;
+        private readonly List<LogFilesCollectors.ILogFilesCollector> _logFilesCollectors;
         private readonly IFeedbackViewModelProperties _properties;
         private readonly ISimpleRecorder _recorderRef;
 

@@ -152,7 +152,7 @@ namespace Google.Play.Games.Feedback.LogFilesCollectors
                 bytesRead = fileInfoStream.Read(bytesBuffer, 0, bytesRead);
                 // Trims the head back to just after its last '\n'. If there is no newline in the
                 // first 5000 bytes, the head is empty.
-                for (; bytesRead > 0 && bytesBuffer[bytesRead - 1] != (byte)'\n'; bytesRead--) ;
+                for (; bytesRead > 0 && bytesBuffer[bytesRead - 1] != '\n'; bytesRead--) ;
 
                 // Seek to FileSizeThreshold - bytesRead bytes from the end read forward until we find a newline.
                 fileInfoStream.Seek(-singleFileSizeThresholdBytes + bytesRead, SeekOrigin.End);
@@ -164,7 +164,7 @@ namespace Google.Play.Games.Feedback.LogFilesCollectors
                 {
                     var iByte = fileInfoStream.ReadByte();
                     // End of stream also stops the scan, which leaves an empty tail.
-                    if (iByte < 0 || iByte == (byte)'\n')
+                    if (iByte < 0 || iByte == '\n')
                     {
                         break;
                     }
@@ -196,7 +196,7 @@ namespace Google.Play.Games.Feedback.LogFilesCollectors
             }
             // Flushes buffered entries so this process's own log files are current before they are
             // read.
-            Logging.Logger.Flush();
+            Logger.Flush();
 
             try
             {
